@@ -67,7 +67,7 @@ namespace SyraNo
                 // With no name set, the name depends on the database type; unknown types throw.
                 if (mConnectionStringName == string.Empty)
                 {
-                    if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+                    if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
                     {
                         return "ConnStrSql";
                     }
@@ -115,7 +115,7 @@ namespace SyraNo
 
         protected DbParameter GetIdentityValue(DbCommand pCmd, string pIdentityPrmName)
         {
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 SqlCommand cmd = (SqlCommand) pCmd;
                 // The result is cast to SqlParameter, so the shared call must return a SQL Server
@@ -136,7 +136,7 @@ namespace SyraNo
 
         protected void SetOtherCommandProperties(DbCommand pCmd)
         {
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 return;
             }

@@ -101,7 +101,7 @@ namespace SyraNo
         #endregion Explanation
         public string GetLogTableInsertQuery()
         {
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 // The default identity parameter name depends on the database.
                 return GetLogTableInsertQuery("@pPKValue");
@@ -137,7 +137,7 @@ namespace SyraNo
             string LogTables_InsertStringORCL = @";INSERT INTO {0}
                                    (CRUDUSERID,CRUDTABLENAME,CRUDTYPE,CRUDDATE,PKVALUE,CRUDVALUES) 
                             VALUES (:pCRUDUSERID,:pCRUDTABLENAME,:pCRUDTYPE,SYSDATE,{1},:pCRUDVALUES)";
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 result = LogTables_InsertStringMSSQl;
             }
@@ -191,7 +191,7 @@ namespace SyraNo
                 pUserID = DataObjectHelper.CrudUserID;
             }
 
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 #region Explanation
                 /*
@@ -298,7 +298,7 @@ namespace SyraNo
             paramValues = paramValues.TrimStart(';');
 
             string insRowStrCmd = string.Empty;
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 insRowStrCmd = string.Format(@"
 						INSERT INTO {0}

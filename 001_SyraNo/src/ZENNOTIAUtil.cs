@@ -96,7 +96,7 @@ namespace SyraNo
         public static void AddTransaction(this DbCommand pCmd)
         {
             string cmdText = string.Empty;
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 // XACT_ABORT ON makes a runtime error roll back the open transaction instead of
                 // going on to COMMIT.
@@ -237,7 +237,7 @@ namespace SyraNo
             // "@pPKValue" becomes "@pPKValue_NEWID".
             string OutputIDPrmName = string.Format("{0}_NEWID", pIdentityPrmName);
             DbParameter outputParameter = null;
-            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MSSQL)
+            if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 // This is done in a way that SCOPE_IDENTITY only used if no identity prm is used.
                 if (pCmd.CommandText.IsContains(pIdentityPrmName))
