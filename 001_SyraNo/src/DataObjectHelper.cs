@@ -120,7 +120,7 @@ namespace SyraNo
                 SqlCommand cmd = (SqlCommand) pCmd;
                 // The result is cast to SqlParameter, so the shared call must return a SQL Server
                 // parameter here.
-                return (SqlParameter) ZENNOTIAOracle.GetIdentityValue(cmd, pIdentityPrmName);
+                return (SqlParameter) ZENNOTIAUtil.GetIdentityValue(cmd, pIdentityPrmName);
             }
             else if (DataServiceUtil.DatabaseType() == DatabaseTypes.ORACLE)
             {

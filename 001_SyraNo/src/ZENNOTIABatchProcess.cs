@@ -203,7 +203,7 @@ namespace SyraNo
             oDB.GetRecords(pDt, cmd);
         }
 
-        public void Proceed(List<DbCommand> pDbCommand, bool pIsTransactional, object pObj)
+        public void Proceed(List<DbCommand> pDbCommand, bool pIsTransactional, ref object pObj)
         {
             DbCommand cmd = DataObjectAdapter.GetCommand();
             this.PrepareCommandObject(pDbCommand, pIsTransactional, cmd);

@@ -327,7 +327,7 @@ namespace SyraNo
 						INSERT INTO {0}
 							   (CRUDUSERID,CRUDMETHODNAME,CRUDPARAMETERSVALUES,CRUDDATE)
 						 VALUES
-							   (:pCRUDUSERID,:pCRUDMETHODNAME,:pCRUDPARAMETERSVALUES,SYSDATE)
+							   (:pUSERID,:pMETHODNAME,:pPARAMETERSVALUES,SYSDATE)
 						";
                 insRowStrCmd = string.Format(LogTables_InsertStringORCL, mFullAdHocQueryLogTableName);
 

@@ -261,17 +261,18 @@ namespace SyraNo
                 string PostfixOptIDVariable = string.Empty;
 
                 // When the identity name already occurs in the text, the block is expected to be
-                // opened there, so only its end is added.
+                // opened there, so only its end is added. Either way the key is copied into the
+                // returned output parameter.
                 if (pCmd.CommandText.IsContains(pIdentityPrmName))
                 {
-                    PostfixOptIDVariable = string.Format("RETURNING {0} INTO {1} END;", pPKColumnName, pIdentityPrmName);
+                    PostfixOptIDVariable = string.Format(" RETURNING {0} INTO {1}; :{2} := {1}; END;", pPKColumnName, pIdentityPrmName, OutputIDPrmName);
                 }
                 else
                 {
                     // Otherwise a local variable is declared and an anonymous block wraps the
                     // statement, so RETURNING has a target.
                     PrefixOptIDVariable = string.Format("DECLARE {0} NUMBER; BEGIN ", pIdentityPrmName);
-                    PostfixOptIDVariable = string.Format("RETURNING {0} INTO {1}; END;", pPKColumnName, pIdentityPrmName);
+                    PostfixOptIDVariable = string.Format(" RETURNING {0} INTO {1}; :{2} := {1}; END;", pPKColumnName, pIdentityPrmName, OutputIDPrmName);
                 }
 
                 pCmd.CommandText = string.Join("", PrefixOptIDVariable, pCmd.CommandText, PostfixOptIDVariable);

@@ -351,10 +351,9 @@ public static class ExportHelper {
             response.End();
         }
         /// <summary>
-        /// Builds a DataTable from the grid's cell text but does not return it, so the result is
-        /// discarded when the method ends.
+        /// Builds a DataTable from the grid's cell text and returns it.
         /// </summary>
-        public static void ToDataTable(this GridView pGridView, string pInvisibleColumnIndexes = "")
+        public static DataTable ToDataTable(this GridView pGridView, string pInvisibleColumnIndexes = "")
         {
             GridViewExportHandler.Instance.PrepareGridViewForExport(pGridView);
 
@@ -387,6 +386,7 @@ public static class ExportHelper {
 
                 dtSource.Rows.Add(drow);
             }
+            return dtSource;
         }
 
     #endregion

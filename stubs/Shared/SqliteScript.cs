@@ -89,7 +89,7 @@ namespace Stubs.Sqlite
             cn.Open();
             using (var cmd = cn.CreateCommand())
             {
-                cmd.CommandText = "PRAGMA busy_timeout=10000; PRAGMA journal_mode=WAL; CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT)";
+                cmd.CommandText = "PRAGMA busy_timeout=10000; CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT)";
                 cmd.ExecuteNonQuery();
             }
             return cn;
@@ -339,36 +339,35 @@ namespace Stubs.Sqlite
                 sql = TranslateCreate(sql);
             bool isDml = pTokens[0].Is("INSERT") || pTokens[0].Is("UPDATE") || pTokens[0].Is("DELETE");
 
+            DataTable table = null;
             using (var cmd = mConnection.CreateCommand())
             {
                 cmd.CommandText = sql;
                 cmd.Parameters.AddRange(prms.ToArray());
-                using (var reader = cmd.ExecuteReader())
-                {
-                    DataTable table = reader.FieldCount > 0 ? ReadTable(reader) : null;
-                    reader.Close();
-                    if (target != null)
-                    {
-                        Vars[target] = table != null && table.Rows.Count > 0 ? table.Rows[0][0] : null;
-                        table = null;
-                    }
-                    if (table != null && !isDml)
-                    {
-                        mRowCount = table.Rows.Count;
-                        mOutputs.Add(new ScriptOutput { Table = table, Rows = mRowCount, Counted = !mNoCount });
-                    }
-                    else if (isDml)
-                    {
-                        cmd.Parameters.Clear();
-                        cmd.CommandText = "SELECT changes()";
-                        mRowCount = Convert.ToInt32(cmd.ExecuteScalar());
-                        mOutputs.Add(new ScriptOutput { Rows = mRowCount, Counted = !mNoCount });
-                    }
-                    else
-                    {
-                        mRowCount = 0;
-                    }
-                }
+                if (isDml && target == null)
+                    cmd.ExecuteNonQuery();
+                else
+                    using (var reader = cmd.ExecuteReader())
+                        table = reader.FieldCount > 0 ? ReadTable(reader) : null;
+            }
+            if (target != null)
+            {
+                Vars[target] = table != null && table.Rows.Count > 0 ? table.Rows[0][0] : null;
+                table = null;
+            }
+            if (isDml)
+            {
+                mRowCount = Convert.ToInt32(Evaluate(Tokenize("changes()"), false));
+                mOutputs.Add(new ScriptOutput { Rows = mRowCount, Counted = !mNoCount });
+            }
+            else if (table != null)
+            {
+                mRowCount = table.Rows.Count;
+                mOutputs.Add(new ScriptOutput { Table = table, Rows = mRowCount, Counted = !mNoCount });
+            }
+            else
+            {
+                mRowCount = 0;
             }
         }
 

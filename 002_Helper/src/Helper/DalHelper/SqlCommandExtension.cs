@@ -105,10 +105,10 @@ namespace Helper.DalHelper
                     pPerc2 = "+ '%'";
                     break;
                 case LikeParams.StartWith:
-                    pPerc1 = "'%' +";
+                    pPerc2 = "+ '%'";
                     break;
                 case LikeParams.EndWith:
-                    pPerc2 = "+ '%'";
+                    pPerc1 = "'%' +";
                     break;
             }
         }
