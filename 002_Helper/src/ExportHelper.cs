@@ -381,7 +381,11 @@ public static class ExportHelper {
                     
                     // uyumlu counts skipped columns; with column 1 hidden, grid column 2 fills
                     // table column 1.
-                    drow[i - uyumlu] = grow.Cells[i].Text;
+                    // Template cells hold their values in controls, which PrepareGridViewForExport
+                    // has turned into text controls, so their text is read from them.
+                    drow[i - uyumlu] = grow.Cells[i].HasControls()
+                        ? string.Concat(grow.Cells[i].Controls.OfType<ITextControl>().Select(c => c.Text)).Trim()
+                        : grow.Cells[i].Text;
                 }
 
                 dtSource.Rows.Add(drow);

@@ -75,10 +75,14 @@ namespace Backend.Tests
             return File.ReadAllText(Path.Combine(OutputDir, "schema", pFile));
         }
 
+        /// <summary>What the current request's response wrote.</summary>
+        public static StringWriter Output { get; private set; }
+
         /// <summary>Makes a current request with a session, as a WebForms page has.</summary>
         public static HttpContext Request(string pUserId = null, bool pReadOnly = false)
         {
-            var context = new HttpContext(new HttpRequest("page.aspx", "http://localhost/page.aspx", string.Empty), new HttpResponse(new StringWriter()));
+            Output = new StringWriter();
+            var context = new HttpContext(new HttpRequest("page.aspx", "http://localhost/page.aspx", string.Empty), new HttpResponse(Output));
             var session = new HttpSessionStateContainer("s1", new SessionStateItemCollection(), new HttpStaticObjectsCollection(),
                 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false);
             SessionStateUtility.AddHttpSessionStateToContext(context, session);

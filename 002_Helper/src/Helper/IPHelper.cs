@@ -26,7 +26,9 @@ namespace Helper
         }
         public IPLocation GetIPLocationInfo()
         {
-            String urlAddress = @"http://www.ip2phrase.com/ip2phrase.asp?template=<IP>,<COUNTRY>,<COUNTRYSHORT>,<REGION>,<CITY>,<ISP>";
+            // The service address comes from the IPLocationServiceAddress setting, so a run can point it elsewhere.
+            String urlAddress = Utility.ReadAppSetting<string>("IPLocationServiceAddress", @"http://www.ip2phrase.com/ip2phrase.asp")
+                                + "?template=<IP>,<COUNTRY>,<COUNTRYSHORT>,<REGION>,<CITY>,<ISP>";
 
             //create a new webclient instance
             WebClient webClient = new WebClient();
