@@ -2,7 +2,7 @@
 // It answers PRELOGIN (no encryption), LOGIN7 (any user; the database X is the file DIR/X.db),
 // SQL batches, RPC requests (sp_executesql and stored procedures by name, with output
 // parameters) and transaction-manager requests, and runs the T-SQL on SQLite through
-// stubs/Shared/SqliteScript.cs. Start: mono TdsServer.exe --port N --data DIR
+// stubs/Shared/SqliteScript.cs. Start: mono TdsServer.exe --port N --data DIR [--init DATABASE=FILE]
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -36,12 +36,18 @@ namespace Stubs.TdsServer
         {
             int port = 1433;
             string dir = ".";
+            var init = new List<string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
                 if (args[i] == "--data") dir = args[i + 1];
+                if (args[i] == "--init") init.Add(args[i + 1]);
             }
             var server = new TdsServer(port, dir);
+            // --init DATABASE=FILE runs a T-SQL file in that database first (a schema, say).
+            foreach (string[] pair in init.Select(a => a.Split(new[] { '=' }, 2)))
+                using (var cn = SqliteScript.Open(Path.Combine(dir, pair[0] + ".db")))
+                    new SqliteScript(cn, false).Run(File.ReadAllText(pair[1]));
             server.Start();
             Console.WriteLine("TDS stand-in listening on 127.0.0.1:{0}, data in {1}", server.Port, Path.GetFullPath(dir));
             Thread.Sleep(Timeout.Infinite);
