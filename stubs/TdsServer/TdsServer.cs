@@ -110,7 +110,7 @@ namespace Stubs.TdsServer
                             case 0x06: output.Done(0xFD, 0x0020, 0, 0); break;
                             default: output.Error(0, 16, "Unsupported request type " + type); output.Done(0xFD, 0x02, 0, 0); break;
                         }
-                        Send(type == 0x12 ? (byte)0x04 : (byte)0x04, output.ToArray());
+                        Send(0x04, output.ToArray());
                     }
                 }
                 catch (IOException) { }
