@@ -69,6 +69,7 @@ namespace Stubs.Sqlite
         private bool mNoCount;
         private int mRowCount;
         private List<ScriptOutput> mOutputs;
+        private ScriptError mLastError;
 
         public SqliteScript(SqliteConnection pConnection, bool pOracle)
         {
@@ -258,8 +259,6 @@ namespace Stubs.Sqlite
                     break;
             }
         }
-
-        private ScriptError mLastError;
 
         private void RunKeyword(string pWord)
         {

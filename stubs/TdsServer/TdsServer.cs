@@ -344,7 +344,7 @@ namespace Stubs.TdsServer
             public bool IsOutput;
             public byte Type;
             public int Length;
-            public byte Precision, Scale;
+            public byte Scale;
             public object Value;
         }
 
@@ -375,7 +375,7 @@ namespace Stubs.TdsServer
                         p.Value = Fixed(p.Type, Byte());
                         break;
                     case 0x6A: case 0x6C:
-                        p.Length = Byte(); p.Precision = Byte(); p.Scale = Byte();
+                        p.Length = Byte(); Byte(); p.Scale = Byte();
                         int len = Byte();
                         p.Value = len == 0 ? null : (object)ToDecimal(Take(len), p.Scale);
                         break;
@@ -642,9 +642,7 @@ namespace Stubs.TdsServer
                         break;
                     case 'm':
                         decimal m = Math.Round(Convert.ToDecimal(pValue), pScale);
-                        int[] bits = decimal.GetBits(m);
-                        decimal scaled = Math.Abs(m) * (decimal)Math.Pow(10, pScale);
-                        bits = decimal.GetBits(decimal.Truncate(scaled));
+                        int[] bits = decimal.GetBits(decimal.Truncate(Math.Abs(m) * (decimal)Math.Pow(10, pScale)));
                         Byte(17);
                         Byte((byte)(m < 0 ? 0 : 1));
                         Int(bits[0]); Int(bits[1]); Int(bits[2]); Int(0);
