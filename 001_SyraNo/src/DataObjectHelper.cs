@@ -22,7 +22,7 @@ namespace SyraNo
         private string mDefaultDB = string.Empty;
         private string mConnectionStringName = string.Empty;
         /// <summary>
-        /// Static, so it is shared by every instance in the process.
+        /// The default connection string, read once and shared by every instance that uses it.
         /// </summary>
         private static string mDefaultConnStr = string.Empty;
         #endregion Fields
@@ -100,7 +100,7 @@ namespace SyraNo
             }
         }
 
-        protected static bool UseDefaultCnnStr
+        protected bool UseDefaultCnnStr
         {
             get;
             set;

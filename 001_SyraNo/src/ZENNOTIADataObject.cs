@@ -81,7 +81,7 @@ namespace SyraNo
             : this()
         {
             // The comparison must run before the name is overwritten below. A name that differs
-            // from the one the base class starts with turns off reuse of the cached default
+            // from the default one turns off, for this object only, reuse of the cached default
             // connection string.
             if (ConnectionStringName != pConnectionStringName)
             {
@@ -492,12 +492,12 @@ namespace SyraNo
             string cnnStr = string.Empty;
 
             // With the default string in use, the configured string is read once and reused on
-            // later calls. Otherwise it is read on every call, and the result also replaces
-            // DefaultConnStr.
+            // later calls. Otherwise the object's own string is read on every call and
+            // DefaultConnStr is left alone.
             if (!UseDefaultCnnStr || DefaultConnStr == string.Empty)
             {
                 cnnStr = DataServiceUtil.GetConnStr(ConnectionStringName);
-                DefaultConnStr = cnnStr;
+                if (UseDefaultCnnStr) DefaultConnStr = cnnStr;
             }
             else
             {

@@ -125,7 +125,7 @@ namespace SyraNo
                 if (!UseDefaultCnnStr || DefaultConnStr == string.Empty)
                 {
                     cnnStr = DataServiceUtil.GetConnStr(ConnectionStringName);
-                    DefaultConnStr = cnnStr;
+                    if (UseDefaultCnnStr) DefaultConnStr = cnnStr;
                 }
                 else
                 {

@@ -122,10 +122,24 @@ namespace Backend.Tests
             Env.Sql("CREATE TABLE IF NOT EXISTS Marker (Db NVARCHAR(20)); DELETE FROM Marker; INSERT INTO Marker VALUES ('other')", "other");
             Env.Sql("CREATE TABLE IF NOT EXISTS Marker (Db NVARCHAR(20)); DELETE FROM Marker; INSERT INTO Marker VALUES ('second')", "second");
             Env.Sql("CREATE TABLE IF NOT EXISTS Marker (Db NVARCHAR(20)); DELETE FROM Marker; INSERT INTO Marker VALUES ('reg')", "reg");
+            Env.Sql("CREATE TABLE IF NOT EXISTS Marker (Db NVARCHAR(20)); DELETE FROM Marker; INSERT INTO Marker VALUES ('backend')");
             var marker = new SqlCommand("SELECT Db FROM Marker");
 
-            Assert.Equal("second", ZENNOTIADataObject.Instance("second", "ConnStrSql").ExecuteScalarStatement(marker));
-            Assert.Equal("other", ZENNOTIADataObject.Instance("ignored", "ConnStrSqlOther").ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
+            // Another name used first, by both kinds of object, leaves the default connection alone.
+            var other = ZENNOTIADataObject.Instance("ignored", "ConnStrSqlOther");
+            Assert.Equal("other", other.ExecuteScalarStatement(marker));
+            var otherTran = ZENNOTIADataObjectAdoTran.Instance("ignored", "ConnStrSqlOther");
+            otherTran.BeginTransaction();
+            Assert.Equal("other", otherTran.ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
+            otherTran.CommitTransaction();
+            var tran = ZENNOTIADataObjectAdoTran.Instance();
+            tran.BeginTransaction();
+            Assert.Equal("backend", tran.ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
+            tran.CommitTransaction();
+            Assert.Equal("backend", ZENNOTIADataObject.Instance().ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
+            // ... and an object made for another name keeps it after a default one was made.
+            Assert.Equal("other", other.ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
+            Assert.Equal("second", ZENNOTIADataObject.Instance("second", "ConnStrSql").ExecuteScalarStatement(new SqlCommand(marker.CommandText)));
 
             const string key = @"HKEY_CURRENT_USER\Software\BackendTests";
             byte[] secret = ProtectedData.Protect(Encoding.UTF8.GetBytes(string.Format("Data Source=127.0.0.1,{0};User Id=sa;Password=x;Initial Catalog=reg;", Env.Port)), null, DataProtectionScope.LocalMachine);
