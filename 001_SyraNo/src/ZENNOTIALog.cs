@@ -214,12 +214,8 @@ namespace SyraNo
                 {
                     (pCmd as SqlCommand).Parameters.AddWithValue(mIdentityPrmName, pPrimaryKey);
                 }
-                // When the values are empty, @pCrudValues is not added even though the insert text
-                // refers to it.
-                if (!string.IsNullOrEmpty(pCrudValues))
-                {
-                    (pCmd as SqlCommand).Parameters.AddWithValue("@pCrudValues",pCrudValues);
-                }
+                // The insert text always refers to @pCrudValues; empty values are stored as NULL.
+                (pCmd as SqlCommand).Parameters.AddWithValue("@pCrudValues", string.IsNullOrEmpty(pCrudValues) ? (object)DBNull.Value : pCrudValues);
             }
             else if (DataServiceUtil.DatabaseType() == DatabaseTypes.ORACLE)
             {

@@ -150,12 +150,8 @@ namespace SyraNo
             {
                 ((OracleCommand)pCmd).Parameters.Add(pIdentityPrmName, pPrimaryKey);
             }
-            // :pCRUDVALUES is omitted when the values are null or empty. Because binding is by
-            // name, the SQL must tolerate a missing optional parameter.
-            if (!string.IsNullOrEmpty(pCrudValues))
-            {
-                ((OracleCommand)pCmd).Parameters.Add(":pCRUDVALUES", pCrudValues);
-            }
+            // The insert text always refers to :pCRUDVALUES; empty values are stored as NULL.
+            ((OracleCommand)pCmd).Parameters.Add(":pCRUDVALUES", string.IsNullOrEmpty(pCrudValues) ? (object)DBNull.Value : pCrudValues);
         }
 
         public static DbCommand GetAdHocQueryLogCommand(string pSql, string pProcessorUserID, string pMethodName, string pPrmValue)

@@ -98,6 +98,14 @@ namespace Backend.Tests
             log.AddLogCommand(cmd, null, "ITEM", "2", CrudTypes.Update, "PRICE=9");
             Assert.Equal(2, ZENNOTIADataObject.Instance().ExecuteNonQueryStatement(cmd));
             Assert.Equal("ora-user|ITEM|U|2|PRICE=9", Env.Ora("SELECT CRUDUSERID || '|' || CRUDTABLENAME || '|' || CRUDTYPE || '|' || PKVALUE || '|' || CRUDVALUES FROM CRUDLOG"));
+
+            // A delete has no values to record: they are stored as NULL.
+            var del = new OracleCommand("DELETE FROM ITEM WHERE ID = :pId");
+            del.Parameters.Add(":pId", 1);
+            del.CommandText += log.GetLogTableInsertQuery();
+            log.AddLogCommand(del, null, "ITEM", "1", CrudTypes.Delete, "");
+            Assert.Equal(2, ZENNOTIADataObject.Instance().ExecuteNonQueryStatement(del));
+            Assert.Equal("ora-user|ITEM|D|1", Env.Ora("SELECT CRUDUSERID || '|' || CRUDTABLENAME || '|' || CRUDTYPE || '|' || PKVALUE FROM CRUDLOG WHERE CRUDVALUES IS NULL"));
         }
 
         [Fact]

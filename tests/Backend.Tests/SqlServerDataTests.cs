@@ -222,6 +222,15 @@ namespace Backend.Tests
             }
             Assert.Equal("auditor|Item|U|2|Price=9", Env.Sql("SELECT CrudUserID + '|' + CrudTableName + '|' + CrudType + '|' + PKValue + '|' + CrudValues FROM CrudLog"));
             Assert.Equal(1, Env.Count("CrudLog"));
+
+            // A delete has no values to record: they are stored as NULL.
+            var del = new SqlCommand("DELETE FROM Item WHERE Id = @Id");
+            del.Parameters.AddWithValue("@Id", 1);
+            del.CommandText += log.GetLogTableInsertQuery();
+            log.AddLogCommand(del, "boss", "Item", "1", CrudTypes.Delete, "");
+            ZENNOTIADataObject.Instance().ExecuteNonQueryStatement(del);
+            Assert.Equal(1, Env.Count("Item"));
+            Assert.Equal("boss|Item|D|1", Env.Sql("SELECT CrudUserID + '|' + CrudTableName + '|' + CrudType + '|' + PKValue FROM CrudLog WHERE CrudValues IS NULL"));
         }
 
         [Fact]
