@@ -44,11 +44,11 @@ public static class ExportHelper {
     #region Properties
 
         /// <summary>
-        /// Static and set just before ExportFromDataTable runs, so concurrent ToExcel and ToWord
-        /// requests share these values and can mix extension and content type.
+        /// Set just before ExportFromDataTable runs and kept in the current request's items, so
+        /// concurrent ToExcel and ToWord requests each keep their own extension and content type.
         /// </summary>
-        private static string Extention { get; set; }
-        private static string ContentType { get; set; }
+        private static string Extention { get { return (string)HttpContext.Current.Items["ExportHelper.Extention"]; } set { HttpContext.Current.Items["ExportHelper.Extention"] = value; } }
+        private static string ContentType { get { return (string)HttpContext.Current.Items["ExportHelper.ContentType"]; } set { HttpContext.Current.Items["ExportHelper.ContentType"] = value; } }
         public static Encoding DefaultEncoding
         {
             get
@@ -326,22 +326,25 @@ public static class ExportHelper {
                             cols = string.Empty,
                             cRows = string.Empty;
 
+            // A caption or value holding the delimiter, a quote or a line break is written in
+            // quotes with its quotes doubled, so it stays one field.
+            Func<string, string> field = text => text.Contains(pColumnDelimiter) || text.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0 || text.Contains(RowDelimiter)
+                ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+
             if (pWriteColumnName)
             {
                 // Each caption except the last is followed by the delimiter, so a line never ends
                 // with a trailing separator.
-                var frst = pDataTable.Columns.Cast<DataColumn>().Where(column => column.Ordinal < pDataTable.Columns.Count - 1).Select(column => column.Caption + pColumnDelimiter).ToArray();
-                var last = pDataTable.Columns.Cast<DataColumn>().Where(column => column.Ordinal == pDataTable.Columns.Count - 1).Select(column => column.Caption).ToArray();
+                var frst = pDataTable.Columns.Cast<DataColumn>().Where(column => column.Ordinal < pDataTable.Columns.Count - 1).Select(column => field(column.Caption) + pColumnDelimiter).ToArray();
+                var last = pDataTable.Columns.Cast<DataColumn>().Where(column => column.Ordinal == pDataTable.Columns.Count - 1).Select(column => field(column.Caption)).ToArray();
 
                 cols = string.Concat(frst.Concat(last).ToArray()) + RowDelimiter;
             }
             
-            // Values are written raw with no quoting, so a value holding the delimiter or a line
-            // break shifts the columns.
             cRows = string.Concat(pDataTable.Rows.Cast<DataRow>().Select<DataRow, string>(dr =>
-                string.Concat(pDataTable.Columns.Cast<DataColumn>().Where<DataColumn>(column => column.Ordinal < pDataTable.Columns.Count - 1).Select<DataColumn, string>(column => dr[column].ToString() + pColumnDelimiter).ToArray().Concat<string>
+                string.Concat(pDataTable.Columns.Cast<DataColumn>().Where<DataColumn>(column => column.Ordinal < pDataTable.Columns.Count - 1).Select<DataColumn, string>(column => field(dr[column].ToString()) + pColumnDelimiter).ToArray().Concat<string>
                 (
-                pDataTable.Columns.Cast<DataColumn>().Where<DataColumn>(column => column.Ordinal == pDataTable.Columns.Count - 1).Select<DataColumn, string>(column => dr[column].ToString()).ToArray()
+                pDataTable.Columns.Cast<DataColumn>().Where<DataColumn>(column => column.Ordinal == pDataTable.Columns.Count - 1).Select<DataColumn, string>(column => field(dr[column].ToString())).ToArray()
                 ).ToArray()) + RowDelimiter
             ).ToArray());
 

@@ -114,9 +114,10 @@ namespace Backend.Tests
                 .And().GreaterThenOrEqual("D", new SqlParameter("@D", 4)).And().LessThenOrEqual("E", new SqlParameter("@E", 5))
                 .And().Like("F", new SqlParameter("@F", "x"), LikeParams.Include).And().In("G", "'1','2'").And().NotEqual("A", p)
                 .GroupBy(new List<string> { "A", "B" });
-            Assert.Equal("SELECT * FROM T WHERE  (A = @A)  AND  ((B = @B) OR (C = @C))  AND  (D >= @D)  AND  (E <= @E)  AND  (F LIKE '%' + @F + '%')  AND  (G IN ('1','2'))  AND  (A <> @A)   GROUP BY A,B",
+            Assert.Equal("SELECT * FROM T WHERE  (A = @A)  AND  ((B = @B) OR (C = @C))  AND  (D >= @D)  AND  (E <= @E)  AND  (F LIKE '%' + @F + '%')  AND  (G IN (@pIn6,@pIn7))  AND  (A <> @A)   GROUP BY A,B",
                 cmd.CommandText);
-            Assert.Equal(6, cmd.Parameters.Count);
+            Assert.Equal(8, cmd.Parameters.Count);
+            Assert.Equal(new object[] { "1", "2" }, new[] { cmd.Parameters["@pIn6"].Value, cmd.Parameters["@pIn7"].Value });
 
             var starts = new SqlCommand("SELECT 1").Where().Like("F", new SqlParameter("@F", "x"), LikeParams.StartWith);
             Assert.EndsWith("(F LIKE  @F + '%') ", starts.CommandText);

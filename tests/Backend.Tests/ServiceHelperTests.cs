@@ -78,14 +78,18 @@ namespace Backend.Tests
         [Fact]
         public void SendMail_DeliversMailParametersWithListsAndASenderOfItsOwn()
         {
+            // The parameters name their own server; the setting's server is not there.
+            Env.Set("MailServerName", "");
             var parameters = new MailParameters
             {
-                From = "own@backend.test", FromPassword = "plain", IsFromPasswordEncripted = false, FromDisplayName = "Own",
+                MailServerName = "127.0.0.1", From = "own@backend.test", FromPassword = "plain", IsFromPasswordEncripted = false, FromDisplayName = "Own",
                 To = "a@backend.test", CC = "b@backend.test", Subject = "Lists", Body = "text", IsBodyHtml = false,
                 TOs = new MailAddressCollection { "c@backend.test" }, BCCs = new MailAddressCollection { "d@backend.test" },
                 Attachments = new System.Collections.Generic.List<Attachment> { Attachment.CreateAttachmentFromString("inline", "note.txt") }
             };
-            string mail = Assert.Single(Mails(() => MailHelper.SendMail(parameters)));
+            string mail;
+            try { mail = Assert.Single(Mails(() => MailHelper.SendMail(parameters))); }
+            finally { Env.Set("MailServerName", "127.0.0.1"); }
             Assert.Contains("From: \"Own\" <own@backend.test>", mail);
             Assert.Contains("a@backend.test", mail);
             Assert.Contains("c@backend.test", mail);

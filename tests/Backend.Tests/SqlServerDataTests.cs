@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -286,6 +287,11 @@ namespace Backend.Tests
 
             var ends = new SqlCommand("SELECT COUNT(*) FROM Item").Where().NotLike("Name", new SqlParameter("@End", "ar"), LikeParams.EndWith);
             Assert.Equal(1L, Convert.ToInt64(ZENNOTIADataObject.Instance().ExecuteScalarStatement(ends)));
+
+            // The IN list's values are bound as parameters, not written into the text.
+            var listed = new SqlCommand("SELECT COUNT(*) FROM Item").Where().In("Name", "'pear', 'O''Brien'");
+            Assert.Equal(new object[] { "pear", "O'Brien" }, listed.Parameters.Cast<SqlParameter>().Select(p => p.Value));
+            Assert.Equal(1L, Convert.ToInt64(ZENNOTIADataObject.Instance().ExecuteScalarStatement(listed)));
         }
     }
 }

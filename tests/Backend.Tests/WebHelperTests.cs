@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -48,6 +50,13 @@ namespace Backend.Tests
             Assert.Equal("text/plain", context.Response.ContentType);
             Assert.Equal("Name,Price\r\napple,1.5\r\npear,2.25\r\n", Env.Output.ToString());
 
+            // A value holding the delimiter, quotes or a line break stays one field.
+            Env.Request();
+            DataTable notes = Fruits();
+            notes.Rows.Add("pear, \"green\"\r\nripe", 3m);
+            notes.ToCsv();
+            Assert.EndsWith("\r\n\"pear, \"\"green\"\"\r\nripe\",3\r\n", Env.Output.ToString());
+
             context = Env.Request();
             Fruits().ToExcel("prices");
             Assert.Equal("application/vnd.ms-excel", context.Response.ContentType);
@@ -57,6 +66,32 @@ namespace Backend.Tests
             Fruits().ToWord();
             Assert.Equal("application/vnd.ms-word", context.Response.ContentType);
             Assert.StartsWith(ExportHelper.EncodingMeta + "<table><tr><td>Name</td>", Env.Output.ToString());
+
+            // A Word download in another request, run while this Excel download is being written,
+            // leaves this one its own file type.
+            context = Env.Request();
+            ExportHelper.DefaultEncoding = new SecondRequestEncoding(() => { Env.Request(); Fruits().ToWord(); });
+            try { Fruits().ToExcel("prices"); }
+            finally { ExportHelper.DefaultEncoding = Encoding.Default; }
+            Assert.Equal("application/vnd.ms-excel", context.Response.ContentType);
+            Assert.Equal("attachment; filename=prices.xls", context.Response.Headers["content-disposition"]);
+        }
+
+        /// <summary>Runs another request on another thread the first time an export reads its name.</summary>
+        private sealed class SecondRequestEncoding : UTF8Encoding
+        {
+            private Action mOtherRequest;
+            public SecondRequestEncoding(Action pOtherRequest) { mOtherRequest = pOtherRequest; }
+            public override string WebName
+            {
+                get
+                {
+                    Action other = mOtherRequest;
+                    mOtherRequest = null;
+                    if (other != null) { var thread = new Thread(() => other()); thread.Start(); thread.Join(); }
+                    return base.WebName;
+                }
+            }
         }
 
         [Fact]

@@ -37,7 +37,8 @@ namespace Helper
             Stream strmData = webClient.OpenRead(urlAddress);
 
             String siteData;
-            //read the response stream
+            //read the response stream, then release the web client
+            using (webClient)
             using (StreamReader srRead = new StreamReader(strmData))
             {
                 siteData = srRead.ReadToEnd();

@@ -203,7 +203,8 @@ namespace Helper
                 vSmtpClient.Credentials = new System.Net.NetworkCredential(MailServerUserName, MailServerUserPassword);
             }
             vSmtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-            vSmtpClient.Send(vMessage);
+            // Disposing the message closes its attachment files, also when the send throws.
+            using (vMessage) using (vSmtpClient) vSmtpClient.Send(vMessage);
         }
 
         public static void SendMail(MailParameters pParameters)
@@ -274,7 +275,8 @@ namespace Helper
             }
 
             SmtpClient vSmtpClient = new SmtpClient();
-            vSmtpClient.Host = MailServerName;
+            // The parameters' server, which defaults to the MailServerName setting.
+            vSmtpClient.Host = pParameters.MailServerName;
             if (vIsMailServerUserPasswordEncrypted)
             {
                 vSmtpClient.Credentials = new System.Net.NetworkCredential(vMailServerUserName, Utility.Decrypt(vMailServerUserPassword));
@@ -284,7 +286,7 @@ namespace Helper
                 vSmtpClient.Credentials = new System.Net.NetworkCredential(vMailServerUserName, vMailServerUserPassword);
             }
             vSmtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-            vSmtpClient.Send(vMessage);
+            using (vMessage) using (vSmtpClient) vSmtpClient.Send(vMessage);
         }
     }
 }

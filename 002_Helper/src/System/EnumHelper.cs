@@ -32,9 +32,9 @@ namespace System
         public const String Tur = "tr-TR";
         public const String EngUsa = "en-US";
         /// <summary>
-        /// Culture names passed as strings; "en-UK" is used here as written.
+        /// Culture names passed as strings; British English is "en-GB".
         /// </summary>
-        public const String EngEng = "en-UK";
+        public const String EngEng = "en-GB";
     }
     /// <summary>
     /// Stringlerde kullanacağımz tarih formatları.

@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace Helper.DalHelper
 {
@@ -140,7 +141,8 @@ namespace Helper.DalHelper
         }
 
         /// <summary>
-        /// In  statement
+        /// In  statement. Each value of the list, quoted ('' standing for ') or not, is bound as a
+        /// parameter, so the example gives " (CustomerBankAcc IN (@pIn0,@pIn1)) ".
         /// </summary>
         /// <param name="pColumnName">The Name of column</param>
         /// <param name="pValuesString">ex: '2344','2345'</param>
@@ -148,7 +150,12 @@ namespace Helper.DalHelper
         /// <returns></returns>
         public static SqlCommand In(this SqlCommand pCommand, string pColumnName, string pValuesString)
         {
-            pCommand.CommandText += String.Format(" ({0} IN ({1})) ", pColumnName, pValuesString);
+            List<string> vParameterNames = new List<string>();
+            foreach (Match vValue in Regex.Matches(pValuesString, @"'(?<v>(?:[^']|'')*)'|(?<v>[^,'\s](?:[^,']*[^,'\s])?)"))
+            {
+                vParameterNames.Add(pCommand.Parameters.AddWithValue("@pIn" + pCommand.Parameters.Count, vValue.Groups["v"].Value.Replace("''", "'")).ParameterName);
+            }
+            pCommand.CommandText += String.Format(" ({0} IN ({1})) ", pColumnName, String.Join(",", vParameterNames));
             return pCommand;
         }
 

@@ -34,10 +34,9 @@ namespace Helper.WebHelper
         private CacheItemRemovedCallback onRemove = null;
 
         /// <summary>
-        /// One lock object per CacheHelper instance, so calls through separate instances are not
-        /// serialised against each other, even though they share HttpRuntime.Cache.
+        /// One lock object for every CacheHelper instance, as they all share HttpRuntime.Cache.
         /// </summary>
-        private Object LocalCacheSyncRoot = new Object();
+        private static Object LocalCacheSyncRoot = new Object();
 
         #region Properties
 
@@ -145,7 +144,7 @@ namespace Helper.WebHelper
             try
             {
                 // lockluyoruz
-                Monitor.Enter(this.LocalCacheSyncRoot, ref lockWasTaken);
+                Monitor.Enter(LocalCacheSyncRoot, ref lockWasTaken);
                 
                 // cache'de varsa siliyoruz
                 if (HttpRuntime.Cache[pCacheItemName] != null)
@@ -164,7 +163,7 @@ namespace Helper.WebHelper
             finally
             {
                 // unlockluyoruz
-                if (lockWasTaken) Monitor.Exit(this.LocalCacheSyncRoot);
+                if (lockWasTaken) Monitor.Exit(LocalCacheSyncRoot);
             }
         }
 
