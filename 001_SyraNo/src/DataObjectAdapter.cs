@@ -236,14 +236,14 @@ namespace SyraNo
                    (DbType)tc.ConvertFrom(pType.Name);
             else
             {
-                // If the name matches no DbType member, the parse exception is swallowed and the
-                // result is the default SqlDbType of a new SqlParameter, NVarChar.
+                // If the name matches no DbType member, as Byte[] or TimeSpan, SqlParameter takes
+                // the type from an empty value of that type instead, VarBinary or Time.
                 try
                 {
                     param.DbType =
                        (DbType)tc.ConvertFrom(pType.Name);
                 }
-                catch { }
+                catch { param.Value = pType.IsArray ? Array.CreateInstance(pType.GetElementType(), 0) : Activator.CreateInstance(pType); }
             }
             return param.SqlDbType;
         }

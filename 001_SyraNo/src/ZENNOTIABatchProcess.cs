@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using System.Text;
 
 using SyraNo;
@@ -227,6 +228,15 @@ namespace SyraNo
 
         private void PrepareCommandObject(List<DbCommand> pDbCommand, bool pIsTransactional, DbCommand pCmd)
         {
+            // The limit itself is rejected as well. On SQL Server, 2099 parameters pass and 2100
+            // throw, before anything is executed or any command is changed, so the caller can
+            // split the commands and retry.
+            if (pDbCommand.Sum(vCmd => vCmd.Parameters.Count) >=
+                MaximumNumberOfParameter)
+            {
+                throw new ApplicationException(@"The number of parameters has exceeded the limit set ! <br /><br />Possible cause of this condition, may be an intention to process on a lot of records. <br /><br />Please try again reducing the number of records.");
+            }
+
             int i;
             for (i = 0; i < pDbCommand.Count; i++)
             {
@@ -253,14 +263,6 @@ namespace SyraNo
                 // because a parameter can belong to only one collection at a time.
                 cmdTemp.Parameters.Clear();
                 pCmd.Parameters.AddRange(paramTemp);
-            }
-
-            // The limit itself is rejected as well. On SQL Server, 2099 parameters pass and 2100
-            // throw, before anything is executed.
-            if (pCmd.Parameters.Count >=
-                MaximumNumberOfParameter)
-            {
-                throw new ApplicationException(@"The number of parameters has exceeded the limit set ! <br /><br />Possible cause of this condition, may be an intention to process on a lot of records. <br /><br />Please try again reducing the number of records.");
             }
 
             // The transaction is added once, around the whole combined text.

@@ -117,7 +117,7 @@ namespace SyraNo
         /// <param name="pIsolationLevel">The p isolation level.</param>
         public void BeginTransaction(IsolationLevel pIsolationLevel)
         {
-            // If a connection already exists, nothing happens. A second call neither starts a new
+            // While a transaction is open, nothing happens. A second call neither starts a new
             // transaction nor changes the isolation level.
             if (oCn == null)
             {
@@ -162,10 +162,12 @@ namespace SyraNo
             }
             finally
             {
-                // The connection is closed even when Commit throws.
+                // The connection is closed even when Commit throws, and forgotten, so a later
+                // BeginTransaction opens a new one.
                 if (oCn != null)
                 {
                     oCn.Close();
+                    oCn = null;
                 }
             }
         }
@@ -192,6 +194,7 @@ namespace SyraNo
                 if (oCn != null)
                 {
                     oCn.Close();
+                    oCn = null;
                 }
             }
         }

@@ -212,7 +212,7 @@ namespace SyraNo
                 #endregion Explanation
                 if ((!string.IsNullOrEmpty(pPrimaryKey)) && (pPKValue > 0))
                 {
-                    (pCmd as SqlCommand).Parameters.AddWithValue(mIdentityPrmName, pPrimaryKey);
+                    (pCmd as SqlCommand).Parameters.AddWithValue(mIdentityPrmName, pPKValue);
                 }
                 // The insert text always refers to @pCrudValues; empty values are stored as NULL.
                 (pCmd as SqlCommand).Parameters.AddWithValue("@pCrudValues", string.IsNullOrEmpty(pCrudValues) ? (object)DBNull.Value : pCrudValues);

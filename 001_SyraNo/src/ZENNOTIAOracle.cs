@@ -34,9 +34,10 @@ namespace SyraNo
         public static DbConnection GetDbConnection(string pConnString)
         {
             // The connection is returned already open, and the caller owns it and must close or
-            // dispose it. If Open throws, the connection object is not returned to anyone.
+            // dispose it. If Open throws, the connection is disposed here.
             DbConnection vConnection = new OracleConnection(pConnString);
-            vConnection.Open();
+            try { vConnection.Open(); }
+            catch { vConnection.Dispose(); throw; }
             return vConnection;
         }
 
@@ -104,12 +105,13 @@ namespace SyraNo
                 // This exception is for Data Types that are not supported. The try catch prevents a program error.
                 try
                 {
-                    // Same conversion, but failures are swallowed, so an unmapped type silently
-                    // keeps the parameter's default type.
+                    // Same conversion; a type name with no DbType member, as Byte[], takes the
+                    // DbType that the SQL Server mapping gives it, Binary for Byte[].
                     vParam.DbType = (DbType)converter.ConvertFrom(pType.Name);
                 }
                 catch
                 {
+                    vParam.DbType = new SqlParameter { SqlDbType = DataObjectAdapter.GetSqlDBType(pType) }.DbType;
                 }
             }
 
@@ -143,12 +145,11 @@ namespace SyraNo
             ((OracleCommand)pCmd).Parameters.Add(":pCRUDUSERID", pUserID);
             ((OracleCommand)pCmd).Parameters.Add(":pCRUDTABLENAME", pTableName);
             ((OracleCommand)pCmd).Parameters.Add(":pCRUDTYPE", pCrudType);
-            // The identity parameter is bound only for a non-empty key name with a positive key
-            // value. A value of 0 or less leaves it unbound, and it is bound to the key name text,
-            // not to pPKValue.
+            // The identity parameter is bound only for a non-empty key with a positive key value,
+            // to that value. A value of 0 or less leaves it unbound.
             if (!string.IsNullOrEmpty(pPrimaryKey) && pPKValue > 0)
             {
-                ((OracleCommand)pCmd).Parameters.Add(pIdentityPrmName, pPrimaryKey);
+                ((OracleCommand)pCmd).Parameters.Add(pIdentityPrmName, pPKValue);
             }
             // The insert text always refers to :pCRUDVALUES; empty values are stored as NULL.
             ((OracleCommand)pCmd).Parameters.Add(":pCRUDVALUES", string.IsNullOrEmpty(pCrudValues) ? (object)DBNull.Value : pCrudValues);
