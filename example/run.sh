@@ -8,14 +8,14 @@ run=$(mktemp -d /tmp/backend-example.XXXXXX)
 
 dotnet build "$root/Backend.slnx" -v q -nologo >/dev/null
 mkdir -p "$here/bin"
-cp "$root"/001_SyraNo/bin/Debug/net48/{SyraNo,Helper,Oracle.DataAccess}.dll "$here/bin/"
+cp "$root"/SyraNo/bin/Debug/net48/{SyraNo,Helper,Oracle.DataAccess}.dll "$here/bin/"
 
 pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; rm -rf "$run"; }
 trap stop EXIT INT TERM
 
 mono "$root/stubs/TdsServer/bin/Debug/net48/TdsServer.exe" --port 14330 --data "$run/data" \
-    --init "example=$root/001_SyraNo/schema/LogTables.sql" --init "example=$here/Note.sql" > "$run/tds.log" 2>&1 &
+    --init "example=$root/SyraNo/schema/LogTables.sql" --init "example=$here/Note.sql" > "$run/tds.log" 2>&1 &
 pids+=($!)
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$here"/ /socket=tcp:127.0.0.1:9000 > "$run/fastcgi.log" 2>&1 &
 pids+=($!)
