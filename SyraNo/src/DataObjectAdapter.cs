@@ -172,7 +172,6 @@ namespace SyraNo
         /// <param name="pDc">The data column object.</param>
         /// <returns>Suitable <c>DbParameter</c> object</returns>  
         [SuppressMessage("Microsoft.Security", "CA2100:ReviewSqlQueriesForSecurityVulnerabilities")]
-        [SuppressMessage("Microsoft.Security", "CA2100:ReviewSqlQueriesForSecurityVulnerabilities")]
         public static DbParameter GetParameter(string pClmnNamePrefix, DataColumn pDc)
         {
             // The parameter name is the prefix followed by the column name, so "@" and

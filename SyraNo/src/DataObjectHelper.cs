@@ -118,9 +118,7 @@ namespace SyraNo
             if (DataServiceUtil.DatabaseType() == DatabaseTypes.MS_SQL)
             {
                 SqlCommand cmd = (SqlCommand) pCmd;
-                // The result is cast to SqlParameter, so the shared call must return a SQL Server
-                // parameter here.
-                return (SqlParameter) ZENNOTIAUtil.GetIdentityValue(cmd, pIdentityPrmName);
+                return ZENNOTIAUtil.GetIdentityValue(cmd, pIdentityPrmName);
             }
             else if (DataServiceUtil.DatabaseType() == DatabaseTypes.ORACLE)
             {

@@ -19,8 +19,7 @@ namespace SyraNo
         /// </summary>
         public static ZENNOTIABatchProcess Instance()
         {
-            ZENNOTIABatchProcess zennotiaObject = new ZENNOTIABatchProcess();
-            return zennotiaObject;
+            return new ZENNOTIABatchProcess();
         }
 
         /// <summary>
@@ -30,9 +29,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIABatchProcess</returns>
         public static ZENNOTIABatchProcess Instance(string pDatabaseName)
         {
-            ZENNOTIABatchProcess zennotiaObject = new ZENNOTIABatchProcess(pDatabaseName);
-
-            return zennotiaObject;
+            return new ZENNOTIABatchProcess(pDatabaseName);
         }
 
         /// <summary>
@@ -42,9 +39,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIABatchProcess</returns>
         public static ZENNOTIABatchProcess Instance(bool pChangeParameterNames)
         {
-            ZENNOTIABatchProcess zennotiaObject = new ZENNOTIABatchProcess(pChangeParameterNames);
-
-            return zennotiaObject;
+            return new ZENNOTIABatchProcess(pChangeParameterNames);
         }
 
         /// <summary>
@@ -55,9 +50,7 @@ namespace SyraNo
         /// <returns></returns>
         public static ZENNOTIABatchProcess Instance(string pDatabaseName, bool pChangeParameterNames)
         {
-            ZENNOTIABatchProcess zennotiaObject = new ZENNOTIABatchProcess(pDatabaseName, pChangeParameterNames);
-
-            return zennotiaObject;
+            return new ZENNOTIABatchProcess(pDatabaseName, pChangeParameterNames);
         }
 
 
@@ -190,9 +183,7 @@ namespace SyraNo
             ZENNOTIADataObject oDB = new ZENNOTIADataObject(this.mDefaultDB);
             // false here, because PrepareCommandObject has already added the transaction when
             // requested. Passing true would wrap it twice.
-            int i = oDB.ExecuteNonQueryStatement(cmd, false);
-
-            return i;
+            return oDB.ExecuteNonQueryStatement(cmd, false);
         }
 
         public void Proceed(List<DbCommand> pDbCommand, bool pIsTransactional, DataTable pDt)
@@ -221,9 +212,7 @@ namespace SyraNo
             this.PrepareCommandObject(pDbCommand, false, cmd);
             ZENNOTIAUtil.RemoveWriteLogTranSentences(cmd);
 
-            int affectedRecords = pDto.ExecuteNonQueryStatement(cmd);
-
-            return affectedRecords;
+            return pDto.ExecuteNonQueryStatement(cmd);
         }
 
         private void PrepareCommandObject(List<DbCommand> pDbCommand, bool pIsTransactional, DbCommand pCmd)

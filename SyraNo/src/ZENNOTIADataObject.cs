@@ -19,8 +19,7 @@ namespace SyraNo
         public static ZENNOTIADataObject Instance()
         {
             // Each call returns a new object; instances share nothing through this factory.
-            ZENNOTIADataObject zennotiaObject = new ZENNOTIADataObject();
-            return zennotiaObject;
+            return new ZENNOTIADataObject();
         }
 
         /// <summary>
@@ -30,9 +29,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIADataObject</returns>
         public static ZENNOTIADataObject Instance(string pDefaultDB)
         {
-            ZENNOTIADataObject zennotiaObject = new ZENNOTIADataObject(pDefaultDB);
-
-            return zennotiaObject;
+            return new ZENNOTIADataObject(pDefaultDB);
         }
 
         /// <summary>
@@ -43,9 +40,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIADataObject</returns>
         public static ZENNOTIADataObject Instance(string pDefaultDB, string pConnectionStringName)
         {
-            ZENNOTIADataObject zennotiaObject = new ZENNOTIADataObject(pDefaultDB, pConnectionStringName);
-
-            return zennotiaObject;
+            return new ZENNOTIADataObject(pDefaultDB, pConnectionStringName);
         }
 
 

@@ -25,8 +25,7 @@ namespace SyraNo
         /// </summary>
         public static ZENNOTIADataObjectAdoTran Instance()
         {
-            ZENNOTIADataObjectAdoTran zennotiaObject = new ZENNOTIADataObjectAdoTran();
-            return zennotiaObject;
+            return new ZENNOTIADataObjectAdoTran();
         }
 
         /// <summary>
@@ -36,9 +35,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIADataObjectAdoTran</returns>
         public static ZENNOTIADataObjectAdoTran Instance(string pDefaultDB)
         {
-            ZENNOTIADataObjectAdoTran zennotiaObject = new ZENNOTIADataObjectAdoTran(pDefaultDB);
-
-            return zennotiaObject;
+            return new ZENNOTIADataObjectAdoTran(pDefaultDB);
         }
 
         /// <summary>
@@ -49,9 +46,7 @@ namespace SyraNo
         /// <returns>An instance of ZENNOTIADataObjectAdoTran</returns>
         public static ZENNOTIADataObjectAdoTran Instance(string pDefaultDB, string pConnectionStringName)
         {
-            ZENNOTIADataObjectAdoTran zennotiaObject = new ZENNOTIADataObjectAdoTran(pDefaultDB, pConnectionStringName);
-
-            return zennotiaObject;
+            return new ZENNOTIADataObjectAdoTran(pDefaultDB, pConnectionStringName);
         }
 
 
@@ -231,10 +226,10 @@ namespace SyraNo
                 }
 
                 SetOtherCommandProperties(pCommand);
-                pCommand.Connection = (DbConnection)oCn;
+                pCommand.Connection = oCn;
                 // The connection is not closed after the call; it stays open for the next
                 // statement until Commit or Rollback.
-                pCommand.Transaction = (DbTransaction)oTran;
+                pCommand.Transaction = oTran;
 
                 return pCommand.ExecuteNonQuery();
             }
@@ -259,8 +254,8 @@ namespace SyraNo
             try
             {
                 SetOtherCommandProperties(pCommand);
-                pCommand.Connection = (DbConnection)oCn;
-                pCommand.Transaction = (DbTransaction)oTran;
+                pCommand.Connection = oCn;
+                pCommand.Transaction = oTran;
 
                 return pCommand.ExecuteScalar();
             }
@@ -285,8 +280,8 @@ namespace SyraNo
             try
             {
                 SetOtherCommandProperties(pCommand);
-                pCommand.Connection = (DbConnection)oCn;
-                pCommand.Transaction = (DbTransaction)oTran;
+                pCommand.Connection = oCn;
+                pCommand.Transaction = oTran;
 
                 DataObjectAdapter.GetDataAdapter(pCommand).Fill(pDataTable);
                 DataServiceUtil.SetTableName(pDataTable);
@@ -309,8 +304,8 @@ namespace SyraNo
             try
             {
                 SetOtherCommandProperties(pCommand);
-                pCommand.Connection = (DbConnection)oCn;
-                pCommand.Transaction = (DbTransaction)oTran;
+                pCommand.Connection = oCn;
+                pCommand.Transaction = oTran;
 
                 DataObjectAdapter.GetDataAdapter(pCommand).Fill(pDataSet);
                 DataServiceUtil.SetTableName(pDataSet);

@@ -277,8 +277,7 @@ namespace SyraNo
 
                 pCmd.CommandText = string.Join("", PrefixOptIDVariable, pCmd.CommandText, PostfixOptIDVariable);
 
-                outputParameter = ZENNOTIAOracle.GetIdentityValue(pCmd, OutputIDPrmName);
-                return outputParameter;
+                return ZENNOTIAOracle.GetIdentityValue(pCmd, OutputIDPrmName);
             }
             else
             {
