@@ -79,7 +79,7 @@ public static class ExportHelper {
 
             string cHtml = ToHtml(pDataTable, pWriteColumnName, pHeader, pHeaderSize, pUseDefaultCss);
 
-            response.Write(EncodingMeta + cHtml.ToString());
+            response.Write(EncodingMeta + cHtml);
             // Response.End aborts the request thread by throwing ThreadAbortException, so callers
             // must not catch it as a failure.
             response.End();
@@ -157,8 +157,7 @@ public static class ExportHelper {
             // Rendering a GridView outside a server form throws unless the page overrides
             // VerifyRenderingInServerForm.
             pGridView.RenderControl(htw);
-            string sTable = sw.ToString();
-            return sTable;
+            return sw.ToString();
         }
         public static void ToExcel(this DataTable pDataTable)
         {
@@ -350,7 +349,7 @@ public static class ExportHelper {
 
             cRet = cols + cRows;
 
-            response.Write(cRet.ToString());
+            response.Write(cRet);
             response.End();
         }
         /// <summary>
