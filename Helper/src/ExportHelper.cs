@@ -12,7 +12,7 @@ using System.Text;
 /// <summary>
 /// ExportHelper is a static class to handle export from different sources, and formats.
 /// It handles web controls and datatables.
-/// Formats are: Excel, Word, Htmp, Csv
+/// Formats are: Excel, Word, Html, Csv
 /// It doesn't need to purge data or remove invisible columns, it handles them.
 /// </summary>
 public static class ExportHelper {
