@@ -249,29 +249,29 @@ namespace SyraNo
             var thisMethodStackTrace = new StackTrace();
             // Frame 3 is taken as the business method calling the data layer.
             string thisMethodFrame = thisMethodStackTrace.GetFrame(3).GetMethod().ToString();
-            int currentRefId = 0;
-            string lastRefId = string.Empty;
+            int frameIndex = 0;
+            string reflectedTypeName = string.Empty;
 
 
             // Goes down to nearer frames when the method has no ReflectedType, e.g. dynamic
             // methods.
             if (thisMethodStackTrace.GetFrame(3).GetMethod().ReflectedType != null)
             {
-                currentRefId = 3;
+                frameIndex = 3;
             }
             else if (thisMethodStackTrace.GetFrame(2).GetMethod().ReflectedType != null)
             {
-                currentRefId = 2;
+                frameIndex = 2;
             }
             else if (thisMethodStackTrace.GetFrame(1).GetMethod().ReflectedType != null)
             {
-                currentRefId = 1;
+                frameIndex = 1;
             }
-            lastRefId = thisMethodStackTrace.GetFrame(currentRefId).GetMethod().ReflectedType != null
-                            ? thisMethodStackTrace.GetFrame(currentRefId).GetMethod().ReflectedType.FullName
+            reflectedTypeName = thisMethodStackTrace.GetFrame(frameIndex).GetMethod().ReflectedType != null
+                            ? thisMethodStackTrace.GetFrame(frameIndex).GetMethod().ReflectedType.FullName
                             : string.Empty;
             // Result looks like "Namespace.Type#Void Load(Int32)".
-            thisMethodFrame = string.Format("{0}#{1}", lastRefId, thisMethodFrame);
+            thisMethodFrame = string.Format("{0}#{1}", reflectedTypeName, thisMethodFrame);
 
             #region Explanation
             /*
